@@ -49,9 +49,9 @@ public partial class Spawner : Node3D
         var target = _targetScene.Instantiate<Target>();
         AddChild(target);
 
-        // The target is a child of the spawner, yet the box is offset by the spawner's own
-        // position again, so the offset counts twice unless the spawner sits at the origin.
-        target.Position = getRandomPos(_spawnerAabb, this.Position);
+        // The box is offset by the spawner's position and placed in the level's space, where
+        // DebugPass outlines it.
+        target.GlobalPosition = getRandomPos(_spawnerAabb, this.Position);
 
         return target;
     }
