@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using Godot.Collections;
+using Boxes = System.Collections.Generic.Dictionary<Godot.CollisionObject3D, System.Collections.Generic.List<Godot.Aabb>>;
 
 namespace Godot
 {
@@ -165,14 +166,14 @@ namespace Godot
             return true;
         }
 
-        internal void Detect(List<CollisionObject3D> objects)
+        internal void Detect(List<CollisionObject3D> objects, Boxes boxes)
         {
-            var mine = ShapeBoxes();
+            var mine = boxes[this];
             var bodies = new List<Node3D>();
             var areas = new List<Area3D>();
             foreach (var o in mine.Count > 0 ? objects : new List<CollisionObject3D>())
             {
-                if (o == this || !o.IsInsideTree() || (o.CollisionLayer & CollisionMask) == 0 || !PhysicsStepper.Touch(mine, o.ShapeBoxes()))
+                if (o == this || !o.IsInsideTree() || (o.CollisionLayer & CollisionMask) == 0 || !PhysicsStepper.Touch(mine, boxes[o]))
                 {
                     continue;
                 }
@@ -392,11 +393,16 @@ namespace Godot
                     rb.Integrate((float)delta);
                 }
             }
+            var boxes = new Boxes();
+            foreach (var o in objects)
+            {
+                boxes[o] = o.ShapeBoxes();
+            }
             foreach (var o in objects)
             {
                 if (o is Area3D area && area.Monitoring && area.IsInsideTree())
                 {
-                    area.Detect(objects);
+                    area.Detect(objects, boxes);
                 }
             }
         }
