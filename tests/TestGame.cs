@@ -25,6 +25,19 @@ public abstract class TestGame : IDisposable
 
     protected UIController UI => Node<UIController>("UI");
 
+    protected Player Player => Node<Player>("Player");
+
+    protected WeaponLogic Logic => Player.WeaponLogic;
+
+    protected GameHost StartLevel(bool release = false)
+    {
+        Start(release);
+        Run("click StartButton", "wait 2");
+        return Host;
+    }
+
+    protected string Press(string action) => Run("press " + action, "release " + action);
+
     protected string Run(params string[] commands)
     {
         string output = "";

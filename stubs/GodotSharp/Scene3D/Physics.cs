@@ -139,8 +139,6 @@ namespace Godot
 
         public bool HasOverlappingBodies() => State()._bodies.Count > 0;
 
-        public bool HasOverlappingAreas() => State()._areas.Count > 0;
-
         protected override bool RaiseSignal(StringName signal, Variant[] args)
         {
             if (signal == SignalName.BodyEntered)

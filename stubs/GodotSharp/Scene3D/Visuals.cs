@@ -49,7 +49,7 @@ namespace Godot
     public partial class BaseMaterial3D : Material
     {
         public enum ShadingModeEnum { Unshaded, PerPixel, PerVertex }
-        public enum TransparencyEnum { Disabled, Alpha, AlphaScissor, AlphaHash, AlphaDepthPrePass }
+        public enum TransparencyEnum { Disabled, Alpha }
         public enum BillboardModeEnum { Disabled, Enabled, FixedY, Particles }
 
         public ShadingModeEnum ShadingMode { get; set; } = ShadingModeEnum.PerPixel;
