@@ -51,9 +51,15 @@ public partial class UIController : Control
 		Open(state);
 	}
 
+	/// <summary>
+	/// Every history starts in the HUD, so going back to the HUD ends it.
+	/// </summary>
 	public void GoTo(UIState state)
 	{
-		_history.Push(State);
+		if (state == UIState.kHUD)
+			_history.Clear();
+		else
+			_history.Push(State);
 		Open(state);
 	}
 

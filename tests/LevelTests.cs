@@ -179,6 +179,7 @@ public class LevelTests : TestGame
     [Fact]
     public void FactoryMakesSeededGunsCrossesThemAndExportsJson()
     {
+        Start();
         var factory = ResourceLoader.Load<WeaponFactory>("res://resources/WeaponFactory.tres");
         factory.UseSeed = true;
         factory.Seed = 7;

@@ -6,6 +6,12 @@ using Xunit;
 
 public class WorldTests : TestGame
 {
+    private void Teleport(Vector3 position)
+    {
+        Player.Position = position;
+        Player.Velocity = Vector3.Zero;
+    }
+
     [Fact]
     public void RobotsWanderChaseSwingShootStopAndExplode()
     {
@@ -19,13 +25,13 @@ public class WorldTests : TestGame
         Assert.NotEqual(saws.startedPos, saws.Position);
         Assert.True(saws.Position.DistanceTo(saws.startedPos) <= saws.WalkingRadius + 0.5f);
 
-        Player.Position = new Vector3(0, 0.05f, 13);
+        Teleport(new Vector3(0, 0.05f, 13));
         Run("wait 300");
         Assert.True(Player.Health < 100);
 
-        Player.Position = new Vector3(13, 0.05f, 0);
+        Teleport(new Vector3(13, 0.05f, 0));
         Assert.Contains("[DebugDraw3D] line", Run("wait 300"));
-        Player.Position = new Vector3(-5, 0.05f, -5);
+        Teleport(new Vector3(-5, 0.05f, -5));
         Run("wait 2");
         Assert.DoesNotContain("[DebugDraw3D] line", Run("wait 300"));
 

@@ -310,12 +310,18 @@ public partial class PhysicsDirectSpaceState3D : GodotObject
             {
                 continue;
             }
-            var boxes = o.ShapeBoxes();
-            for (int i = 0; i < boxes.Count; i++)
+            for (int i = 0; i < o.GetChildCount(); i++)
             {
-                if (RayBox(q.From, dir, boxes[i], out float t, out Vector3 n) && (t > 0 || q.HitFromInside) && t < best)
+                if (o.GetChild(i) is not CollisionShape3D { Disabled: false, Shape: not null } cs)
                 {
-                    (best, normal, hit, shape) = (t, n, o, i);
+                    continue;
+                }
+                // The ray is tested in the shape's own space, so a turned box is hit where it really is.
+                var xf = cs.GlobalTransform;
+                var inv = xf.AffineInverse();
+                if (RayBox(inv * q.From, inv.Basis * dir, cs.Shape.LocalBox(), out float t, out Vector3 n) && (t > 0 || q.HitFromInside) && t < best)
+                {
+                    (best, normal, hit, shape) = (t, (xf.Basis * n).Normalized(), o, i);
                 }
             }
         }
