@@ -92,9 +92,6 @@ public partial class OptionButton : Button
     private readonly List<(string Label, int Id)> _items = new();
     private int _selected = -1;
 
-    public int ItemCount => _items.Count;
-    public string GetItemText(int idx) => _items[idx].Label;
-
     public int Selected
     {
         get => _selected;

@@ -90,7 +90,6 @@ public static partial class InputMap
 
     public static bool HasAction(StringName action) => _actions.ContainsKey(action);
     public static void AddAction(StringName action, float deadzone = 0.5f) => _actions[action] = new ActionData { Deadzone = deadzone };
-    public static void EraseAction(StringName action) => _actions.Remove(action);
 
     private static ActionData Get(StringName action) =>
         _actions.GetValueOrDefault(action) ?? throw new InvalidOperationException($"The InputMap action \"{action}\" doesn't exist.");
@@ -132,52 +131,32 @@ public static partial class Input
 {
     public enum MouseModeEnum { Visible, Hidden, Captured, Confined, ConfinedHidden }
 
-    private sealed class State
-    {
-        internal bool Pressed;
-        internal long Frame = -1;
-    }
-
-    private static readonly System.Collections.Generic.Dictionary<string, State> _states = new();
+    private static readonly System.Collections.Generic.Dictionary<string, bool> _pressed = new();
 
     public static MouseModeEnum MouseMode { get; set; }
 
     internal static void Reset()
     {
-        _states.Clear();
+        _pressed.Clear();
         MouseMode = MouseModeEnum.Visible;
     }
 
-    private static long Frame => SceneTree.Current?.FrameCount ?? 0;
-
-    private static State Of(StringName action)
+    private static bool Known(StringName action)
     {
-        if (!InputMap.HasAction(action))
-        {
-            GD.PushError($"The InputMap action \"{action}\" doesn't exist.");
-            return new State();
-        }
-        if (!_states.TryGetValue(action, out var s))
-            _states[action] = s = new State();
-        return s;
+        if (InputMap.HasAction(action))
+            return true;
+        GD.PushError($"The InputMap action \"{action}\" doesn't exist.");
+        return false;
     }
 
     private static void SetState(StringName action, bool pressed)
     {
-        var s = Of(action);
-        if (s.Pressed != pressed)
-        {
-            s.Pressed = pressed;
-            s.Frame = Frame;
-        }
+        if (Known(action))
+            _pressed[action] = pressed;
     }
 
-    public static bool IsActionPressed(StringName action, bool exactMatch = false) => Of(action).Pressed;
-    public static bool IsActionJustPressed(StringName action, bool exactMatch = false) => Of(action) is { Pressed: true } s && s.Frame == Frame;
-    public static bool IsActionJustReleased(StringName action, bool exactMatch = false) => Of(action) is { Pressed: false } s && s.Frame == Frame;
-    public static float GetActionStrength(StringName action, bool exactMatch = false) => Of(action).Pressed ? 1 : 0;
-    public static void ActionPress(StringName action) => SetState(action, true);
-    public static void ActionRelease(StringName action) => SetState(action, false);
+    public static bool IsActionPressed(StringName action, bool exactMatch = false) => Known(action) && _pressed.GetValueOrDefault(action);
+    public static float GetActionStrength(StringName action, bool exactMatch = false) => IsActionPressed(action) ? 1 : 0;
 
     public static Vector2 GetVector(StringName negativeX, StringName positiveX, StringName negativeY, StringName positiveY, float deadzone = -1)
     {

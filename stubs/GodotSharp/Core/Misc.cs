@@ -36,7 +36,6 @@ public static partial class OS
 public static partial class Engine
 {
     public static bool IsEditorHint() => false;
-    public static SceneTree GetMainLoop() => SceneTree.Current;
 }
 
 public partial class RandomNumberGenerator : RefCounted

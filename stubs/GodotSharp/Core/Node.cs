@@ -246,7 +246,6 @@ public partial class Node : GodotObject
 
     public bool IsInsideTree() => _tree != null;
     public SceneTree GetTree() => _tree;
-    public bool IsNodeReady() => _ready;
 
     public Viewport GetViewport()
     {
@@ -260,7 +259,6 @@ public partial class Node : GodotObject
 
     public void AddToGroup(StringName group, bool persistent = false) => _groups.Add(group);
     public bool IsInGroup(StringName group) => _groups.Contains(group);
-    public void RemoveFromGroup(StringName group) => _groups.Remove(group);
 
     public Node Duplicate(int flags = 15)
     {
@@ -283,7 +281,6 @@ public partial class Node : GodotObject
 
     public Tween CreateTween() => new Tween(this, _tree ?? SceneTree.Current);
     public double GetPhysicsProcessDeltaTime() => _tree?.PhysicsDelta ?? 0;
-    public double GetProcessDeltaTime() => _tree?.ProcessDelta ?? 0;
 
     public bool CanProcess()
     {

@@ -20,8 +20,6 @@ public partial class GodotObject : IDisposable
 
     public class MethodName { }
 
-    public class PropertyName { }
-
     internal const BindingFlags All = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
 
     public ulong GetInstanceId() => _id;
@@ -216,7 +214,6 @@ public partial class RefCounted : GodotObject { }
 public partial class Resource : RefCounted
 {
     public string ResourcePath { get; set; } = "";
-    public string ResourceName { get; set; } = "";
 
     public virtual Resource Duplicate(bool subresources = false)
     {

@@ -307,8 +307,6 @@ public partial class FileAccess : RefCounted
 
     private FileStream _stream;
 
-    public static bool FileExists(string path) => File.Exists(ProjectSettings.GlobalizePath(path));
-
     public static FileAccess Open(string path, ModeFlags flags)
     {
         try
@@ -327,12 +325,6 @@ public partial class FileAccess : RefCounted
     {
         var bytes = Encoding.UTF8.GetBytes(s);
         _stream.Write(bytes, 0, bytes.Length);
-    }
-
-    public string GetAsText()
-    {
-        _stream.Position = 0;
-        return new StreamReader(_stream, Encoding.UTF8, true, 4096, true).ReadToEnd();
     }
 
     public void Close()

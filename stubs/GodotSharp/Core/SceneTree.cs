@@ -166,7 +166,6 @@ public partial class SceneTree : GodotObject
         ExitCode = exitCode;
     }
 
-    public Array<Node> GetNodesInGroup(StringName group) => new(Snapshot().FindAll(n => n.IsInGroup(group)));
     public Node GetFirstNodeInGroup(StringName group) => Snapshot().Find(n => n.IsInGroup(group));
 }
 
@@ -199,7 +198,6 @@ public partial class Viewport : Node
     private bool _handled;
 
     public void SetInputAsHandled() => _handled = true;
-    public bool IsInputHandled() => _handled;
 
     private void Collect(Node node, List<Node> list)
     {

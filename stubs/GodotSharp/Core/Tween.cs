@@ -13,7 +13,6 @@ public partial class Tween : RefCounted
     private readonly Node _node;
     private readonly List<List<Tweener>> _steps = new();
     private bool _parallelNext;
-    private bool _parallelAll;
     private bool _killed;
     private bool _finished;
     private TransitionType _trans;
@@ -32,7 +31,7 @@ public partial class Tween : RefCounted
 
     private T Append<T>(T tweener) where T : Tweener
     {
-        if ((_parallelNext || _parallelAll) && _steps.Count > 0)
+        if (_parallelNext && _steps.Count > 0)
             _steps[^1].Add(tweener);
         else
             _steps.Add(new List<Tweener> { tweener });
@@ -51,12 +50,6 @@ public partial class Tween : RefCounted
         return this;
     }
 
-    public Tween SetParallel(bool parallel = true)
-    {
-        _parallelAll = parallel;
-        return this;
-    }
-
     public Tween SetTrans(TransitionType trans)
     {
         _trans = trans;
@@ -71,7 +64,6 @@ public partial class Tween : RefCounted
 
     public void Kill() => _killed = true;
     public bool IsValid() => !_killed && !_finished && (_node == null || IsInstanceValid(_node));
-    public bool IsRunning() => IsValid();
     internal bool CanStep() => _node == null || _node.CanProcess();
 
     internal void Step(double delta)

@@ -64,10 +64,7 @@ public readonly partial struct Variant : IEquatable<Variant>
     public static Variant From<T>(T value) => new(value);
     public T As<T>() => (T)ToObject(typeof(T));
     public string AsString() => As<string>();
-    public int AsInt32() => As<int>();
     public float AsSingle() => As<float>();
-    public bool AsBool() => As<bool>();
-    public GodotObject AsGodotObject() => As<GodotObject>();
 
     internal static bool IsNumber(object o) => o is int or long or uint or ulong or short or ushort or byte or sbyte or float or double;
 

@@ -16,13 +16,10 @@ public partial record struct Aabb
     }
 
     public Vector3 GetCenter() => Position + Size / 2;
-    public float GetVolume() => Size.X * Size.Y * Size.Z;
-    public Aabb Grow(float by) => new(Position - Vector3.One * by, Size + Vector3.One * 2 * by);
 
     public Aabb Abs() => new(Min(Position, End), Size.Abs());
     public bool HasPoint(Vector3 p) => Le(Position, p) && Le(p, End);
     public bool Intersects(Aabb b) => Lt(Position, b.End) && Lt(b.Position, End);
-    public bool Encloses(Aabb b) => Le(Position, b.Position) && Le(b.End, End);
 
     public Aabb Merge(Aabb b)
     {

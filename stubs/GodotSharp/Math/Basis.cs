@@ -50,8 +50,6 @@ public partial record struct Basis
         return new(x, y, (Z - x * x.Dot(Z) - y * y.Dot(Z)).Normalized());
     }
 
-    public static Basis FromScale(Vector3 s) => new(new(s.X, 0, 0), new(0, s.Y, 0), new(0, 0, s.Z));
-    public Basis Scaled(Vector3 s) => new(X * s, Y * s, Z * s);
     public Basis Rotated(Vector3 axis, float angle) => new Basis(axis, angle) * this;
     public Vector3 GetScale() => new Vector3(X.Length(), Y.Length(), Z.Length()) * (Determinant() < 0 ? -1 : 1);
 

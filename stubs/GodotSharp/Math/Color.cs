@@ -14,17 +14,9 @@ public partial record struct Color
 
 public static partial class Colors
 {
-    public static Color White => new(1, 1, 1);
-    public static Color Black => new(0, 0, 0);
     public static Color Red => new(1, 0, 0);
-    public static Color Green => new(0, 1, 0);
-    public static Color Blue => new(0, 0, 1);
     public static Color Yellow => new(1, 1, 0);
     public static Color Cyan => new(0, 1, 1);
-    public static Color Magenta => new(1, 0, 1);
     public static Color Gold => new(1, 0.84f, 0);
     public static Color LimeGreen => new(0.2f, 0.8f, 0.2f);
-    public static Color Orange => new(1, 0.65f, 0);
-    public static Color Gray => new(0.75f, 0.75f, 0.75f);
-    public static Color Transparent => new(1, 1, 1, 0);
 }

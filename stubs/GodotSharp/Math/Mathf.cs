@@ -29,10 +29,8 @@ public static partial class Mathf
     public static float Pow(float x, float y) => MathF.Pow(x, y);
     public static float Exp(float s) => MathF.Exp(s);
     public static float Floor(float s) => MathF.Floor(s);
-    public static float Ceil(float s) => MathF.Ceiling(s);
     public static float Round(float s) => MathF.Round(s, MidpointRounding.AwayFromZero);
     public static T Lerp<T>(T from, T to, T weight) where T : INumber<T> => from + (to - from) * weight;
-    public static float InverseLerp(float from, float to, float weight) => (weight - from) / (to - from);
     public static float MoveToward(float from, float to, float delta) =>
         Abs(to - from) <= delta ? to : from + Sign(to - from) * delta;
     public static float Wrap(float v, float min, float max) =>
@@ -41,8 +39,6 @@ public static partial class Mathf
     public static float PosMod(float a, float b) => a - b * MathF.Floor(a / b);
     public static int PosMod(int a, int b) => (a % b + b) % b;
     public static float AngleDifference(float from, float to) => PosMod(to - from + Pi, Tau) - Pi;
-    public static float LerpAngle(float from, float to, float weight) => from + AngleDifference(from, to) * weight;
     public static bool IsZeroApprox(float s) => Abs(s) < Epsilon;
     public static bool IsEqualApprox(float a, float b) => a == b || Abs(a - b) < Max(Epsilon, Epsilon * Abs(a));
-    public static float Snapped(float s, float step) => step != 0 ? Floor(s / step + 0.5f) * step : s;
 }

@@ -30,7 +30,6 @@ public partial record struct Transform3D
         new(Basis.Slerp(to.Basis, weight), Origin.Lerp(to.Origin, weight));
 
     public Transform3D Orthonormalized() => new(Basis.Orthonormalized(), Origin);
-    public Transform3D Translated(Vector3 offset) => new(Basis, Origin + offset);
     public Transform3D Rotated(Vector3 axis, float angle) =>
         new Transform3D(new Basis(axis, angle), Vector3.Zero) * this;
 

@@ -64,8 +64,6 @@ public partial class AnimationMixer : Node
         return Error.Ok;
     }
 
-    public bool HasAnimation(StringName name) => FindAnimation(name?.ToString() ?? "") != null;
-
     internal Animation FindAnimation(string name)
     {
         int slash = name.IndexOf('/');
@@ -90,10 +88,6 @@ public partial class AnimationPlayer : AnimationMixer
     private double _position, _speed = 1;
     private bool _playing;
     private int _serial;
-
-    public string CurrentAnimation => _playing ? _current : "";
-
-    public bool IsPlaying() => _playing;
 
     public void Play(StringName name = null, double customBlend = -1, float customSpeed = 1, bool fromEnd = false)
     {
@@ -262,6 +256,4 @@ public partial class AnimationNodeStateMachinePlayback : Resource
             Tree.GetNodeOrNull<AnimationPlayer>(Tree.AnimPlayer)?.Play(toNode);
         }
     }
-
-    public StringName GetCurrentNode() => _current;
 }

@@ -5,7 +5,6 @@ public partial class NavigationAgent3D : Node
 {
     public Vector3 TargetPosition { get; set; }
     public float TargetDesiredDistance { get; set; } = 1;
-    public float PathDesiredDistance { get; set; } = 1;
 
     public Vector3 GetNextPathPosition() => TargetPosition;
 

@@ -47,16 +47,6 @@ public partial class Node3D : Node
         }
     }
 
-    public Vector3 RotationDegrees
-    {
-        get
-        {
-            var r = Rotation;
-            return new Vector3(Mathf.RadToDeg(r.X), Mathf.RadToDeg(r.Y), Mathf.RadToDeg(r.Z));
-        }
-        set => Rotation = new Vector3(Mathf.DegToRad(value.X), Mathf.DegToRad(value.Y), Mathf.DegToRad(value.Z));
-    }
-
     public Vector3 Scale
     {
         get
@@ -133,17 +123,7 @@ public partial class Node3D : Node
         Scale = scale;
     }
 
-    public void RotateX(float angle) => Basis = Basis.Rotated(Vector3.Right, angle);
-
     public void RotateY(float angle) => Basis = Basis.Rotated(Vector3.Up, angle);
-
-    public void RotateObjectLocal(Vector3 axis, float angle) => Basis = Basis * new Basis(axis, angle);
-
-    public void Translate(Vector3 offset) => Position += Basis * offset;
-
-    public Vector3 ToGlobal(Vector3 local) => GlobalTransform * local;
-
-    public Vector3 ToLocal(Vector3 global) => GlobalTransform.AffineInverse() * global;
 
     internal override object GetGlobalState() => GlobalTransform;
 

@@ -44,7 +44,6 @@ public partial class CharacterBody3D : PhysicsBody3D
     private bool _onFloor;
 
     public Vector3 Velocity { get; set; }
-    public Vector3 UpDirection { get; set; } = Vector3.Up;
 
     public bool IsOnFloor() => _onFloor;
 
@@ -75,8 +74,6 @@ public partial class RigidBody3D : PhysicsBody3D
     public float GravityScale { get; set; } = 1;
 
     public void ApplyCentralImpulse(Vector3 impulse) => LinearVelocity += impulse / Mass;
-
-    public void ApplyImpulse(Vector3 impulse, Vector3 position = default) => ApplyCentralImpulse(impulse);
 
     internal void Integrate(float dt)
     {
@@ -134,10 +131,6 @@ public partial class Area3D : CollisionObject3D
     }
 
     public Array<Node3D> GetOverlappingBodies() => new Array<Node3D>(State()._bodies);
-
-    public Array<Area3D> GetOverlappingAreas() => new Array<Area3D>(State()._areas);
-
-    public bool HasOverlappingBodies() => State()._bodies.Count > 0;
 
     protected override bool RaiseSignal(StringName signal, Variant[] args)
     {

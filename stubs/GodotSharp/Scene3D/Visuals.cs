@@ -56,7 +56,6 @@ public partial class BaseMaterial3D : Material
     public TransparencyEnum Transparency { get; set; }
     public Color AlbedoColor { get; set; } = new Color(1, 1, 1);
     public bool EmissionEnabled { get; set; }
-    public float EmissionEnergyMultiplier { get; set; } = 1;
 }
 
 public partial class StandardMaterial3D : BaseMaterial3D
@@ -68,7 +67,6 @@ public partial class GpuParticles3D : GeometryInstance3D
     public bool Emitting { get; set; } = true;
     public double Lifetime { get; set; } = 1;
     public bool OneShot { get; set; }
-    public int Amount { get; set; } = 8;
 
     public void Restart() => Emitting = true;
 }
