@@ -161,7 +161,7 @@ public partial class CameraEffects : Node
 	{
 		_shotKickTimer = kickDuration;
 		_shotKickDuration = kickDuration;
-		_shotReturnTimer = returnDuration;
+		_shotReturnTimer = kickDuration + returnDuration;
 		_shotReturnDuration = returnDuration;
 	}
 }

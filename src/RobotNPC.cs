@@ -57,7 +57,7 @@ public partial class RobotNPC : CharacterBody3D
 		aiModule.Initialize(this);
 
 		// These fragments are set up after the arms are built, because the arm fragments come from
-		// CurrentWeapon.
+		// CurrentWeapon; a robot with no arms (None) has none.
 		bodyStaticBody = GetNode<RobotFragment>("Bottom/Body/BodyStaticBody3D");
 		bodyStaticBody.robotParent = this;
 
@@ -73,11 +73,11 @@ public partial class RobotNPC : CharacterBody3D
 		sphereStaticBody = GetNode<RobotFragment>("SphereStaticBody3D");
 		sphereStaticBody.robotParent = this;
 
-		leftArmStaticBody = LeftArm.CurrentWeapon.GetRobotFragment();
-		leftArmStaticBody.robotParent = this;
+		leftArmStaticBody = LeftArm.CurrentWeapon?.GetRobotFragment();
+		if (leftArmStaticBody != null) leftArmStaticBody.robotParent = this;
 
-		rightArmStaticBody = RightArm.CurrentWeapon.GetRobotFragment();
-		rightArmStaticBody.robotParent = this;
+		rightArmStaticBody = RightArm.CurrentWeapon?.GetRobotFragment();
+		if (rightArmStaticBody != null) rightArmStaticBody.robotParent = this;
 
 
 	}
@@ -391,7 +391,7 @@ public partial class RobotNPC : CharacterBody3D
 
 	public void StartMeleeAttack()
 	{
-		animationTree.Set("parameters/conditions/melee_attack", false);
+		animationTree.Set("parameters/conditions/melee_attack", true);
 	}
 
 	public void FinishMeleeAttack()

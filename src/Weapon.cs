@@ -74,7 +74,7 @@ public partial class Weapon : Node3D, IPickapable
 	public bool IsReloading => _isReloading;
 
 	private readonly List<Node3D> _muzzles = new();
-	private Node3D _shellAnchor = new();
+	private Node3D _shellAnchor;
 	private bool _canFire = true;
 	private bool _isReloading = false;
 	private Tween _recoilTween;

@@ -153,7 +153,7 @@ public partial class WeaponFactory : Resource
 
     /// <summary>
     /// Picks one template model for the joint and gives it fresh mechanics and a fresh modifier.
-    /// Returns null when no template matches, and callers add that null as is.
+    /// Returns null when no template matches; GetRandomWeaponPartsData then leaves that joint out.
     /// </summary>
     public WeaponPartData GetRandomWeaponPartData(WeaponPartData.EWeaponPartJoint joint, WeaponData.ECoreType coreType)
     {
@@ -350,8 +350,8 @@ public partial class WeaponFactory : Resource
     }
 
     /// <summary>
-    /// Adds one entry per joint enum value in declaration order. An entry may be null if no part
-    /// template exists for that joint.
+    /// Adds one entry per joint enum value in declaration order. A joint with no part template
+    /// gets no entry.
     /// </summary>
     public Array<WeaponPartData> GetRandomWeaponPartsData(WeaponData.ECoreType coreType)
     {
@@ -361,7 +361,8 @@ public partial class WeaponFactory : Resource
 
         foreach (WeaponPartData.EWeaponPartJoint joint in jointValues)
         {
-            result.Add(GetRandomWeaponPartData(joint, coreType));
+            var part = GetRandomWeaponPartData(joint, coreType);
+            if (part != null) result.Add(part);
         }
 
         return result;
@@ -524,8 +525,8 @@ public partial class WeaponFactory : Resource
         var parts = new Array<Dictionary>();
         foreach (var p in w.Parts)
         {
-            // Null parts, which come from joints that had no templates, are omitted, so a weapon's
-            // part list in the output can be shorter than the joint count.
+            // Null parts are omitted; joints that had no templates have no part at all, so a
+            // weapon's part list in the output can be shorter than the joint count.
             if (p == null) continue;
             parts.Add(new Dictionary
             {

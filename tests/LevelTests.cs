@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.Json;
 using EvsaVik.code.Structure.DataTypes;
 using Godot;
@@ -189,6 +190,12 @@ public class LevelTests : TestGame
         Assert.Equal(a.CoreType, b.CoreType);
         var child = factory.Crossover(factory.GetAutoGunData(), factory.GetSniperData());
         Assert.Equal(4, child.Parts.Count);
+
+        var models = typeof(WeaponFactory).GetField("PartsModels", BindingFlags.NonPublic | BindingFlags.Instance);
+        var noScope = ((Godot.Collections.Array<WeaponPartData>)models.GetValue(factory)).Where(m => m.Joint != WeaponPartData.EWeaponPartJoint.EScope);
+        models.SetValue(factory, new Godot.Collections.Array<WeaponPartData>(noScope));
+        var scopeless = factory.Crossover(factory.GetRandomGunData(), factory.GetRandomWeaponData());
+        Assert.Equal("EButt EMag EBarrel", string.Join(" ", scopeless.Parts.Select(p => p?.Joint)));
 
         string path = Path.Combine(UserDir, "samples.json");
         factory.CHEAT_ExportSamples(3, path);

@@ -1,5 +1,8 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Reflection;
 using EvsaVik.code.Structure.DataTypes;
 using Godot;
 using Xunit;
@@ -21,6 +24,23 @@ public class WorldTests : TestGame
         Assert.Equal(saws.dataManager.BothSawStats.Health, saws.RobotHealth);
         Assert.IsType<SawWeapon>(saws.RightArm.CurrentWeapon);
         Assert.IsType<LaserWeapon>(Node<RobotNPC>("RobotSawLaser").LeftArm.CurrentWeapon);
+        var holder = new Node3D();
+        typeof(LevelScenes).GetMethod("BuildRobot", BindingFlags.NonPublic | BindingFlags.Static)
+            .Invoke(null, new object[] { holder, "RobotUnarmed", EEnemyConfigure.None, new Vector3(-18, 0, 18) });
+        var errors = new StringWriter();
+        var old = Console.Error;
+        Console.SetError(errors);
+        try
+        {
+            Host.Tree.CurrentScene.AddChild(holder);
+        }
+        finally
+        {
+            Console.SetError(old);
+        }
+        Assert.Empty(errors.ToString());
+        Assert.Null(Node<RobotNPC>("RobotUnarmed").leftArmStaticBody);
+        holder.QueueFree();
         Run("wait 400");
         Assert.NotEqual(saws.startedPos, saws.Position);
         Assert.True(saws.Position.DistanceTo(saws.startedPos) <= saws.WalkingRadius + 0.5f);
