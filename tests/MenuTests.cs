@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using Godot;
 using Xunit;
@@ -39,18 +38,7 @@ public class MenuTests : TestGame
     public void StartUpWithoutSettingsReportsTheFailure()
     {
         ProjectSettings.ResPath = FakeProject("res://levels/MainMenu.tscn", false);
-        var errors = new StringWriter();
-        var old = Console.Error;
-        Console.SetError(errors);
-        try
-        {
-            Start();
-        }
-        finally
-        {
-            Console.SetError(old);
-        }
-        Assert.Contains("FAILED TO LOAD GAME SETTINGS", errors.ToString());
+        Assert.Contains("FAILED TO LOAD GAME SETTINGS", ErrorsOf(() => Start()));
         Assert.Null(GameManager.Instance.Settings);
     }
 

@@ -46,6 +46,22 @@ public abstract class TestGame : IDisposable
         return output;
     }
 
+    protected static string ErrorsOf(Action action)
+    {
+        var errors = new StringWriter();
+        var old = Console.Error;
+        Console.SetError(errors);
+        try
+        {
+            action();
+        }
+        finally
+        {
+            Console.SetError(old);
+        }
+        return errors.ToString();
+    }
+
     private static string SourceFile([CallerFilePath] string path = "") => path;
 
     public void Dispose()

@@ -1,6 +1,4 @@
-using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using EvsaVik.code.Structure.DataTypes;
@@ -27,18 +25,7 @@ public class WorldTests : TestGame
         var holder = new Node3D();
         typeof(LevelScenes).GetMethod("BuildRobot", BindingFlags.NonPublic | BindingFlags.Static)
             .Invoke(null, new object[] { holder, "RobotUnarmed", EEnemyConfigure.None, new Vector3(-18, 0, 18) });
-        var errors = new StringWriter();
-        var old = Console.Error;
-        Console.SetError(errors);
-        try
-        {
-            Host.Tree.CurrentScene.AddChild(holder);
-        }
-        finally
-        {
-            Console.SetError(old);
-        }
-        Assert.Empty(errors.ToString());
+        Assert.Empty(ErrorsOf(() => Host.Tree.CurrentScene.AddChild(holder)));
         Assert.Null(Node<RobotNPC>("RobotUnarmed").leftArmStaticBody);
         holder.QueueFree();
         Run("wait 400");
